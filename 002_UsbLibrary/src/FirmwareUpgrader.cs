@@ -1,6 +1,5 @@
 using Appccelerate.StateMachine;
 using Appccelerate.StateMachine.Machine.Events;
-using logger;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
