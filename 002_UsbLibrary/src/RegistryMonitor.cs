@@ -33,7 +33,7 @@ namespace UsbLibrary
         {
             IntPtr hKey;
             var subKey = key.StartsWith(HKLM, StringComparison.OrdinalIgnoreCase) ? key.Substring(HKLM.Length) : key;
-            var result = NativeApi.RegOpenKeyEx(NativeApi.HKEY_LOCAL_MACHINE, subKey, 0, NativeApi.KEY_READ | NativeApi.KEY_NOTIFY, out hKey);
+            var result = NativeApi.RegOpenKeyEx(NativeApi.HKEY_LOCAL_MACHINE, subKey, 0, NativeApi.KEY_READ, out hKey);
             if (result != 0)
             {
                 LogHelper.Error("[{0:X12}][RegistryMonitor::Watch]Cannot open {1}, error {2}", 0, key, result);
