@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
-using VoxBoxCompanion.capp;
+using capp;
 
 namespace VoxBoxCompanion.Headers
 {

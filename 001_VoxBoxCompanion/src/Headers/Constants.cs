@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Drawing;
-using VoxBoxCompanion.capp;
+using capp;
 
 namespace VoxBoxCompanion.Headers
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VoxBoxCompanion.capp;
+using capp;
 
 namespace VoxBoxCompanion.Headers
 {

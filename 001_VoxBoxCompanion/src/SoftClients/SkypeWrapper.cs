@@ -28,6 +28,25 @@ namespace VoxBoxCompanion.SoftClients
         /// </summary>
         private static Dictionary<string, Call> skypeCallObjDictionary = new Dictionary<string, Call>();
         #region Derived Class Methods
+        public void register()
+        {
+            skypeApp = new SKYPE4COMLib.Skype();
+            // The events sit on _ISkypeEvents_Event, since Mute is also a property of Skype.
+            ((_ISkypeEvents_Event)skypeApp).AttachmentStatus += skypeApp_AttachmentStatus;
+            ((_ISkypeEvents_Event)skypeApp).CallStatus += skypeApp_CallStatus;
+            ((_ISkypeEvents_Event)skypeApp).Mute += skypeApp_Mute;
+            skypeApp.Attach(8, false);
+        }
+        public void unregister(SoftclientCloseReason reason)
+        {
+            if (skypeApp != null)
+            {
+                ((_ISkypeEvents_Event)skypeApp).AttachmentStatus -= skypeApp_AttachmentStatus;
+                ((_ISkypeEvents_Event)skypeApp).CallStatus -= skypeApp_CallStatus;
+                ((_ISkypeEvents_Event)skypeApp).Mute -= skypeApp_Mute;
+                skypeApp = null;
+            }
+        }
         public bool isSupportedVersion()
         {
             return skypeApp != null;

@@ -208,6 +208,7 @@ namespace VoxBoxCompanion.Utilities
 
                     do
                     {
+                        flag = false;
                         try
                         {
                             using (NamedPipeServerStream wp = pipeServerW = new NamedPipeServerStream(NamedPipeWriter, PipeDirection.Out, numThreads, PipeTransmissionMode.Message, PipeOptions.Asynchronous))
@@ -259,8 +260,7 @@ namespace VoxBoxCompanion.Utilities
                         }
                         catch (IOException e)
                         {
-                            // flag is never cleared inside the loop, so after one IOException the
-                            // loop repeats until a pass ends in another way that stays inside it.
+                            // Only this pass is retried; flag is cleared at the top of the next.
                             flag = true;
                             pipeServerW.Close();
                             LogHelper.Exception(e);

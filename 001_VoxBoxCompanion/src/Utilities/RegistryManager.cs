@@ -6,7 +6,6 @@ using System.Xml.Serialization;
 using System.IO;
 using capp;
 using System.Xml.XPath;
-using UsbLibrary.Utilities;
 using System.Windows;
 using System.ServiceProcess;
 

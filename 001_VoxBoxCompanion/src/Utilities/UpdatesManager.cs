@@ -604,7 +604,7 @@ namespace VoxBoxCompanion.Utilities
                          
         }
 
-        public void startFWUpgradeCheck(double time, Boolean autoResetTimer)
+        public void startFWUpgradeCheck(double time, Boolean autoResetTimer = false)
         {
             LogHelper.Info("[{0}][UpdatesManager::startFWUpgradeCheck]Firmware Upgrade Check Started time: {1}, reset: {2}", Constants.connectedDeviceSerial, time,autoResetTimer);
             fwUpgradeThread = new Thread(() =>

@@ -4,7 +4,6 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using VoxBoxCompanion.Utilities;
-using capp = VoxBoxCompanion.CommonApp;
 
 namespace VoxBoxCompanion.Views
 {

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using VoxBoxCompanion.Headers;
 using VoxBoxCompanion.Utilities;
-using capp = VoxBoxCompanion.CommonApp;
 
 namespace VoxBoxCompanion.Views
 {
