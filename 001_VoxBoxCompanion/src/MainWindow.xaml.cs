@@ -668,8 +668,14 @@ namespace VoxBoxCompanion
 
                 LogHelper.Debug("[{0:X12}][App::OnStartup] Winmgmt service not running. Closing Application.", 0);
 
-                errorWindow error = errorWindow.GetInstanceServiceError();
-                error.Show();
+                // A window can only be made and shown on the UI thread, and this runs on a timer
+                // thread.
+                errorWindow error = null;
+                this.Dispatcher.Invoke(() =>
+                {
+                    error = errorWindow.GetInstanceServiceError();
+                    error.Show();
+                });
 
                 // The error window stays up for 8 seconds. Closing it and shutting down with exit
                 // code -1 must go through the Dispatcher because the continuation runs off the UI

@@ -23,6 +23,12 @@ namespace VoxBoxCompanion.Tests
         private readonly Process _client;
         private readonly string _callId = new Random().Next(1000, 1000000).ToString();
 
+        static CallControlTests()
+        {
+            // As the program does once, when the USB manager has started.
+            HIDManagementInterface.InitializeHidManagement();
+        }
+
         public CallControlTests()
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -37,7 +43,6 @@ namespace VoxBoxCompanion.Tests
         public void Dispose()
         {
             HIDManagementInterface.unInitializeSoftClient(PSoftClients.Cisco);
-            HIDManagementInterface.stopDisconnectionCheck();
             DeviceQueue.GetInstance().RemoveDevice(_device.SerialNumber);
             Constants.connectedDeviceSerial = "";
             _client.Kill();
@@ -50,6 +55,7 @@ namespace VoxBoxCompanion.Tests
 
         private void Press(params string[] expected)
         {
+            LogHelper.Info("[CallControlTests::Press]{0}", expected[0]);
             long start = new FileInfo(Path.Combine(LogHelper.LogFolder, "VoxBoxCompanion.log")).Length;
             UsbManager.Instance.handleInputReport(_device, new byte[] {0x12, Convert.ToByte(expected[0]), 0x00});
             string[] actions = new string[0];
@@ -73,8 +79,6 @@ namespace VoxBoxCompanion.Tests
         [Fact]
         public void CallStateLightsTheDeviceAndItsButtonsBecomeActionsForTheClient()
         {
-            LogHelper.Info("[CallControlTests]start");
-            HIDManagementInterface.InitializeHidManagement();
             Assert.True(HIDManagementInterface.checkAnySoftClientRunning(PSoftClients.Cisco));
             HIDManagementInterface.initializeSoftClient(PSoftClients.Cisco);
 
@@ -92,6 +96,15 @@ namespace VoxBoxCompanion.Tests
 
             HIDManagementInterface.setCallInfo(Call(PCallState.Idle, PCallStatus.Disconnected, PCallStateSubState.UnMuted));
             Assert.True(UsbManager.Instance.isDeviceinIdleState(_device.SerialNumber));
+        }
+
+        [Fact]
+        public void RunningClientWithoutItsWrapperIsLinkedAgain()
+        {
+            HIDManagementInterface.checkForSCDisconnection();
+            HIDManagementInterface.setCallInfo(Call(PCallState.Incoming, PCallStatus.Disconnected, PCallStateSubState.Idle));
+            Press("1", "Answer", "UnMute");
+            HIDManagementInterface.setCallInfo(Call(PCallState.Idle, PCallStatus.Disconnected, PCallStateSubState.UnMuted));
         }
     }
 }
