@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using VoxBoxCompanion.Headers;
 using VoxBoxCompanion.Utilities;
 using Xunit;
@@ -20,7 +21,7 @@ namespace VoxBoxCompanion.Tests
         private readonly BlockingCollection<CallInfo> _calls = new BlockingCollection<CallInfo>();
         private readonly BlockingCollection<CallInfo> _mutes = new BlockingCollection<CallInfo>();
 
-        private static NamedPipeClientStream Connect(string name, int timeout = 5000)
+        internal static NamedPipeClientStream Connect(string name, int timeout = 5000)
         {
             var pipe = new NamedPipeClientStream(".", name, PipeDirection.Out);
             pipe.Connect(timeout);
@@ -94,7 +95,7 @@ namespace VoxBoxCompanion.Tests
         }
 
         [Fact]
-        public void BtbcPlugInMessagesReachTheHandlersAndAMalformedOneEndsTheLink()
+        public void BtbcPlugInMessagesReachTheHandlersAndMalformedOnesAreIgnored()
         {
             BTBCNamedPipeServer server = BTBCNamedPipeServer.GetInstance();
             server.receivedEventNP = _calls.Add;
@@ -106,13 +107,41 @@ namespace VoxBoxCompanion.Tests
                 using (Stream reader = CallAndMute("drataviavoxboxbtbc", heartbeat))
                 {
                     Send(reader, "Call+Nokia+Connected+InCall+UnMuted+43");
-                    Assert.Throws<TimeoutException>(() => Connect("drataviavoxboxbtbcpipe2", 1000).Dispose());
+                    Send(reader, "Call+Cisco+Connected");
+                    Send(reader, "Call+Cisco+++Idle+44");
+                    Assert.Equal("44", Take(_calls).callId);
                 }
             }
             finally
             {
                 server.unInitializePipeServer();
             }
+        }
+
+        [Fact]
+        public void ShutdownEndsTheHeartbeatOfAPlugInThatWentSilent()
+        {
+            CiscoNamedPipeServer cisco = CiscoNamedPipeServer.GetInstance();
+            BTBCNamedPipeServer btbc = BTBCNamedPipeServer.GetInstance();
+            cisco.initializePipeServer();
+            btbc.initializePipeServer();
+            using (Stream ciscoHeartbeat = Connect("drataviavoxboxciscoheartbeatpipe"))
+            using (Stream btbcHeartbeat = Connect("drataviavoxboxbtbcheartbeatpipe"))
+            {
+                Send(ciscoHeartbeat, "HB");
+                Send(btbcHeartbeat, "HB");
+                // Past the 15 s heartbeat timeout, with both plug-ins still connected.
+                Thread.Sleep(16000);
+                Assert.True(Task.Run(() => cisco.unInitializePipeServer()).Wait(5000), "Cisco's shutdown hangs");
+                Assert.True(Task.Run(() => btbc.unInitializePipeServer()).Wait(5000), "BTBC's shutdown hangs");
+            }
+        }
+
+        [Fact]
+        public void ReadStringGivesTheBytesReadOnly()
+        {
+            var stream = new StreamString(new MemoryStream(Encoding.ASCII.GetBytes("HB")));
+            Assert.Equal("HB", stream.ReadString(CancellationToken.None).Result);
         }
     }
 }

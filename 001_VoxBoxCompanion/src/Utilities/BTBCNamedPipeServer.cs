@@ -197,8 +197,8 @@ namespace VoxBoxCompanion.Utilities
                 Thread writer = new Thread(writeThread);
                 capp.LogHelper.Debug("[THREAD] id : {0}", Thread.CurrentThread.ManagedThreadId);
                 writer.Start();
-                // The caller is blocked until the write completes or keeps retrying after
-                // IOExceptions.
+                // The caller is blocked until the write completes, or, after IOExceptions, until
+                // a retry succeeds or the writer token is cancelled.
                 writer.Join();
             }
         }
@@ -286,7 +286,7 @@ namespace VoxBoxCompanion.Utilities
                             try
                             {
                                 capp.LogHelper.Info("[{0:X12}][BTBCNamedPipeServer::ServerThread]Waiting at Read String", 0);
-                                // A null result or an all-'\0' string ends the inner loop. The
+                                // A null result or an empty or all-'\0' string ends the inner loop. The
                                 // outer loop then disposes this pipe instance and creates a new
                                 // one, so the peer can connect again. .Result blocks this thread
                                 // and wraps any failure in an AggregateException, which the catch
@@ -295,7 +295,16 @@ namespace VoxBoxCompanion.Utilities
                                 {
                                     capp.LogHelper.Info("[{0:X12}][BTBCNamedPipeServer::ServerThread]Got data -> {1}", 0, receivedMsg);
                                     capp.LogHelper.Debug("[THREAD] id : {0}", Thread.CurrentThread.ManagedThreadId);
-                                    callinfoParse(receivedMsg);
+                                    // A message that does not parse is logged and skipped, so the
+                                    // link stays up.
+                                    try
+                                    {
+                                        callinfoParse(receivedMsg);
+                                    }
+                                    catch (Exception e) when (e is ArgumentException || e is OverflowException || e is IndexOutOfRangeException)
+                                    {
+                                        capp.LogHelper.Exception(e);
+                                    }
                                 }
                             }
                             catch (Exception e)
@@ -394,12 +403,16 @@ namespace VoxBoxCompanion.Utilities
                             keepPolling = true;
                             // pipeServerW still holds the last instance created. If the
                             // constructor itself threw, that is the previous, already disposed
-                            // instance.
-                            pipeServerW.Close();
+                            // instance, or null before the first.
+                            if (pipeServerW != null)
+                            {
+                                pipeServerW.Close();
+                            }
                             capp.LogHelper.Exception(e);
                             capp.LogHelper.Debug("[{0:X12}][BTBCNamedPipeServer::writeThread]IOEXCEPTION", 0);
                         }
-                    } while (keepPolling);
+                        // A retry waits half a second and ends once the writer token is cancelled.
+                    } while (keepPolling && !Wct.WaitHandle.WaitOne(500));
 
 
 
@@ -573,9 +586,12 @@ namespace VoxBoxCompanion.Utilities
             }
             pipeServerR = null;
             pipeServerW = null;
-            // This replaces all three token sources, including HBCTS, without cancelling the old
-            // ones. The running heartbeat loop keeps the token it already captured.
+            // This replaces the reader and writer token sources without cancelling the old ones.
+            // HBCTS is kept, because the running heartbeat loop keeps the token it already
+            // captured and unInitializePipeServer must cancel that one.
+            CancellationTokenSource heartbeatCTS = HBCTS;
             resetVariables();
+            HBCTS = heartbeatCTS;
             // The timer stays off until the next heartbeat re-arms it through restartHBTimer.
             unInitializeHBTimer();
         }

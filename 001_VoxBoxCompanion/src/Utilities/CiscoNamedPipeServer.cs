@@ -73,8 +73,8 @@ namespace VoxBoxCompanion.Utilities
                 messageToSend = data;
                 Thread pipeWriterT = new Thread(writeThread);
                 LogHelper.Info("[{0:X12}][CiscoNamedPipeServer::startWriter]", 0);
-                // Join makes startWriter block until the write finishes or fails, so only one
-                // writeThread uses messageToSend at a time.
+                // Join makes startWriter block until the write finishes or fails, or its retries
+                // end, so only one writeThread uses messageToSend at a time.
                 pipeWriterT.Start();
                 pipeWriterT.Join();
             }
@@ -192,8 +192,9 @@ namespace VoxBoxCompanion.Utilities
         }
 
         /// <summary>
-        /// Writes messageToSend over a fresh outbound message-mode pipe; it retries from scratch
-        /// for as long as creating or serving the pipe throws IOException.
+        /// Writes messageToSend over a fresh outbound message-mode pipe; it retries from scratch,
+        /// every half second, for as long as creating or serving the pipe throws IOException and
+        /// the writer token is not cancelled.
         /// </summary>
         public void writeThread()
         {
@@ -262,11 +263,13 @@ namespace VoxBoxCompanion.Utilities
                         {
                             // Only this pass is retried; flag is cleared at the top of the next.
                             flag = true;
-                            pipeServerW.Close();
+                            // Null when the first instance could not be created.
+                            if (pipeServerW != null)
+                                pipeServerW.Close();
                             LogHelper.Exception(e);
                             LogHelper.Debug("[{0:X12}][CiscoNamedPipeServer::writeThread]IOEXCEPTION", 0);
                         }
-                    } while (flag);
+                    } while (flag && !writeCT.WaitHandle.WaitOne(500));
                 }
             }
             catch (ObjectDisposedException e)
@@ -431,8 +434,11 @@ namespace VoxBoxCompanion.Utilities
             
 
             // Fresh token sources replace the cancelled ones, so a later first heartbeat can start
-            // a new reader and writer.
+            // a new reader and writer. The heartbeat source is kept: the running heartbeat thread
+            // reads with its token, which unInitializePipeServer must cancel.
+            CancellationTokenSource heartbeatCTS = HBCTS;
             resetVariables();
+            HBCTS = heartbeatCTS;
             unInitializeHBTimer();
         }
         void resetVariables()

@@ -23,6 +23,7 @@ namespace VoxBoxCompanion.Utilities
         {
             int bufferSize = 100;
             var buffer = new byte[bufferSize];
+            int bytesRead;
             try
             {
                 // Disposing the registration after the read keeps a later cancellation from
@@ -32,7 +33,7 @@ namespace VoxBoxCompanion.Utilities
                     ioStream.Close();
                 }))
                 {
-                    await ioStream.ReadAsync(buffer, 0, bufferSize, token);
+                    bytesRead = await ioStream.ReadAsync(buffer, 0, bufferSize, token);
                 }
             }
             catch (IOException)
@@ -43,18 +44,18 @@ namespace VoxBoxCompanion.Utilities
             {
                 return null;
             }
-            return Encoding.ASCII.GetString(buffer).Trim();
+            return Encoding.ASCII.GetString(buffer, 0, bytesRead).Trim();
         }
 
         public void WriteString(string outString, CancellationToken token)
         {
             byte[] outBuffer = streamEncoding.GetBytes(outString);
             int messageLength = outBuffer.Length;
-            // Capped at 65535 bytes: 40000 characters encode to 80000 UTF-16 bytes, and only the
-            // first 65535 are sent.
-            if (messageLength > 65535)
+            // Capped at 65534 bytes, a whole number of UTF-16 units: 40000 characters encode to
+            // 80000 UTF-16 bytes, and only the first 65534 are sent.
+            if (messageLength > 65534)
             {
-                messageLength = 65535;
+                messageLength = 65534;
             }
             try
             {
