@@ -52,6 +52,25 @@ namespace VoxBoxCompanion.Tests
             helper.collectQueueGarbage();
             Assert.Null(helper.getCallObject("6", PSoftClients.Skype));
             Assert.Equal(5, helper.getCurrentCallId());
+
+            // With only a held call left, an empty call id is a sub-state update too, not a new call.
+            helper.setCallObject(new CallInfo {softclient = PSoftClients.Skype, callId = "", callSubState = PCallStateSubState.Muted});
+            Assert.Equal(1, helper.getCallsCount());
+            Assert.Equal(PCallStateSubState.Muted, ((CallInfo)helper.getCallObject("5", PSoftClients.Skype)).callSubState);
+        }
+
+        [Fact]
+        public void CallsAreRemovedPastCallsWithoutANumericId()
+        {
+            var helper = new SoftClientHelper();
+            helper.setCallObject(Call(PSoftClients.Cisco, "", PCallState.Held));
+            helper.setCallObject(Call(PSoftClients.Skype, "7", PCallState.InCall));
+            helper.setCallObject(Call(PSoftClients.Skype, "8", PCallState.Held));
+
+            helper.removeCurrentCallObjectAt(8);
+            Assert.Null(helper.getCallObject("8", PSoftClients.Skype));
+            Assert.Equal("7", ((CallInfo)helper.removeCurrentCallObject()).callId);
+            Assert.Equal(1, helper.getCallsCount());
         }
 
         [Fact]
@@ -85,6 +104,7 @@ namespace VoxBoxCompanion.Tests
             queue.callEvent += raised.Add;
             queue.Enqueue(new CallAction {action = PAction.Unknown, callId = "1"});
             queue.Enqueue(new CallAction {action = PAction.Answer, callId = ""});
+            queue.Enqueue(new CallAction {action = PAction.Answer, callId = "0"});
             queue.Enqueue(new CallAction {action = PAction.Answer, callId = "1"});
             queue.Enqueue(new CallAction {action = PAction.UnMute, callId = "1"});
             CallAction first, second;

@@ -38,9 +38,9 @@ namespace VoxBoxCompanion.Headers
                 {
                     try
                     {
-                        // Items with an Unknown action or a null or empty callId are dropped
+                        // Items with an Unknown action or a null, empty or "0" callId are dropped
                         // without raising callEvent.
-                        if ((data.action != PAction.Unknown) && (!data.callId.Equals('0')) && (!string.IsNullOrEmpty(data.callId)))
+                        if ((data.action != PAction.Unknown) && (!data.callId.Equals("0")) && (!string.IsNullOrEmpty(data.callId)))
                         {
                             callEvent(data);
                         }
@@ -56,10 +56,12 @@ namespace VoxBoxCompanion.Headers
                     try
                     {
                         LogHelper.Debug("[{0}][CallStateMsgQueueAS::DequeueTask]Dequeue Task waiting", Constants.connectedDeviceSerial);
-                        // Reset then Wait parks the task until Enqueue calls Set; an exception
-                        // thrown while waiting is logged and the loop goes round again.
-                        mres.Reset();
+                        // Wait parks the task until Enqueue calls Set, then Reset clears the
+                        // signal before the queue is read again, so an item enqueued after the
+                        // failed TryDequeue is never missed. An exception thrown while waiting is
+                        // logged and the loop goes round again.
                         mres.Wait();
+                        mres.Reset();
                     }
                     catch (System.Exception e)
                     {

@@ -33,10 +33,11 @@ namespace VoxBoxCompanion.Headers
             try
             {
                 // A call already held for the same client and callId is replaced and the list
-                // re-sorted, and nothing is added.
+                // re-sorted, and nothing is added. An empty callId (a direct dial) matches the
+                // client's stored direct dial the same way.
                 if (callLinkedList.Count > 0 && callObject != null)
                 {
-                    if (!string.IsNullOrEmpty(((CallInfo)callObject).callId))
+                    if (((CallInfo)callObject).callId != null)
                     {
                         for (int i = 0; i < callLinkedList.Count; i++)
                         {
@@ -53,11 +54,11 @@ namespace VoxBoxCompanion.Headers
                             }
                         }
                     }
-                    else
+                    if (string.IsNullOrEmpty(((CallInfo)callObject).callId))
                     {
-                        // An update without a callId only carries a sub-state: it is applied to
-                        // the last active call of that client, or to its last call of any state if
-                        // none is active.
+                        // Any other update without a callId only carries a sub-state: it is applied
+                        // to the last active call of that client, or to its last call of any state if
+                        // none is active, and nothing is added.
                         LinkedList<object> ActiveCalls = new LinkedList<object>();
                         ActiveCalls = getAllActiveCallObjs(((CallInfo)callObject).softclient);
                         if (ActiveCalls.Count == 0)
@@ -72,10 +73,10 @@ namespace VoxBoxCompanion.Headers
 
                         temp.callSubState = ((CallInfo)callObject).callSubState;
                         callLinkedList.Find(ActiveCalls.Last.Value).Value = temp;
+                        return;
                     }
                 }
-                // An update without a callId falls through here too but is only added when callId
-                // is non-null, so an empty string is still added as a new call.
+                // A direct dial's empty callId is only added to an empty list; a null callId never is.
                 if (callObject != null && ((CallInfo)callObject).callId != null)
                 {
                     callLinkedList.AddLast(callObject);
@@ -159,9 +160,8 @@ namespace VoxBoxCompanion.Headers
             int callId;
             if (callLinkedList.Count > 0)
             {
-                // int.Parse throws for ids that are not numeric, which also affects the logging in
-                // setCallObject and the remove methods.
-                callId = int.Parse(((CallInfo)callLinkedList.First.Value).callId);
+                // An id that is not numeric gives 0, as an empty list does.
+                int.TryParse(((CallInfo)callLinkedList.First.Value).callId, out callId);
             }
             else
             {
@@ -195,7 +195,8 @@ namespace VoxBoxCompanion.Headers
             {
                 for (int i = 0; i < callLinkedList.Count; i++)
                 {
-                    if (int.Parse(((CallInfo)callLinkedList.ElementAt(i)).callId) == callId)
+                    int id;
+                    if (int.TryParse(((CallInfo)callLinkedList.ElementAt(i)).callId, out id) && id == callId)
                     {
                         if (callLinkedList.Remove(callLinkedList.ElementAt(i)))
                         {
