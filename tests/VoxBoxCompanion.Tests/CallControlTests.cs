@@ -31,13 +31,21 @@ namespace VoxBoxCompanion.Tests
 
         public CallControlTests()
         {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.Copy("/bin/sleep", Path.Combine(dir, "ciscojabber"));
-            Process.Start("chmod", "+x " + Path.Combine(dir, "ciscojabber")).WaitForExit();
-            _client = Process.Start(Path.Combine(dir, "ciscojabber"), "60");
+            _client = StartClient("ciscojabber");
             DeviceQueue.GetInstance().AddDevice(UsbManager.Instance.addDevice(_device));
             Constants.connectedDeviceSerial = _device.SerialNumber;
+        }
+
+        /// <summary>
+        /// A copy of sleep under the client's process name.
+        /// </summary>
+        private static Process StartClient(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.Copy("/bin/sleep", Path.Combine(dir, name));
+            Process.Start("chmod", "+x " + Path.Combine(dir, name)).WaitForExit();
+            return Process.Start(Path.Combine(dir, name), "60");
         }
 
         public void Dispose()
@@ -48,9 +56,10 @@ namespace VoxBoxCompanion.Tests
             _client.Kill();
         }
 
-        private CallInfo Call(PCallState state, PCallStatus status, PCallStateSubState subState)
+        private CallInfo Call(PCallState state, PCallStatus status, PCallStateSubState subState, string callId = null,
+            PSoftClients client = PSoftClients.Cisco)
         {
-            return new CallInfo {softclient = PSoftClients.Cisco, callId = _callId, callState = state, callStatus = status, callSubState = subState};
+            return new CallInfo {softclient = client, callId = callId ?? _callId, callState = state, callStatus = status, callSubState = subState};
         }
 
         private void Press(params string[] expected)
@@ -96,6 +105,64 @@ namespace VoxBoxCompanion.Tests
 
             HIDManagementInterface.setCallInfo(Call(PCallState.Idle, PCallStatus.Disconnected, PCallStateSubState.UnMuted));
             Assert.True(UsbManager.Instance.isDeviceinIdleState(_device.SerialNumber));
+        }
+
+        [Fact]
+        public void DirectDialWithoutCallIdLightsTheDeviceUntilItEnds()
+        {
+            Assert.True(HIDManagementInterface.checkAnySoftClientRunning(PSoftClients.Cisco));
+            HIDManagementInterface.initializeSoftClient(PSoftClients.Cisco);
+
+            HIDManagementInterface.setCallInfo(Call(PCallState.Outgoing, PCallStatus.Connected, PCallStateSubState.UnMuted, ""));
+            Assert.False(UsbManager.Instance.isDeviceinIdleState(_device.SerialNumber));
+            HIDManagementInterface.setCallInfo(Call(PCallState.InCall, PCallStatus.Connected, PCallStateSubState.UnMuted, ""));
+            Assert.False(UsbManager.Instance.isDeviceinIdleState(_device.SerialNumber));
+            HIDManagementInterface.setCallInfo(Call(PCallState.Idle, PCallStatus.Disconnected, PCallStateSubState.UnMuted, ""));
+            Assert.True(UsbManager.Instance.isDeviceinIdleState(_device.SerialNumber));
+
+            // The ended direct dial is gone: a held call is now the current one.
+            HIDManagementInterface.setCallInfo(Call(PCallState.Held, PCallStatus.Connected, PCallStateSubState.UnMuted));
+            Press("0", "EndCall");
+            HIDManagementInterface.setCallInfo(Call(PCallState.Idle, PCallStatus.Disconnected, PCallStateSubState.UnMuted));
+        }
+
+        [Fact]
+        public void ClosingAClientUnregistersItAndNotTheClientWithTheCurrentCall()
+        {
+            Process btbc = StartClient("communicator");
+            try
+            {
+                Assert.True(HIDManagementInterface.checkAnySoftClientRunning());
+                HIDManagementInterface.initializeSoftClient(PSoftClients.Invalid_Entry);
+                HIDManagementInterface.setCallInfo(Call(PCallState.Held, PCallStatus.Connected, PCallStateSubState.UnMuted));
+                HIDManagementInterface.setCallInfo(Call(PCallState.InCall, PCallStatus.Connected, PCallStateSubState.UnMuted, "77", PSoftClients.BTBC));
+
+                HIDManagementInterface.unInitializeSoftClient(PSoftClients.Cisco);
+
+                // BTBC's plug-in can still reach its pipes; Cisco's cannot.
+                PipeServerTests.Connect("drataviavoxboxbtbcheartbeatpipe").Dispose();
+                Assert.Throws<TimeoutException>(() => PipeServerTests.Connect("drataviavoxboxciscoheartbeatpipe", 1000).Dispose());
+            }
+            finally
+            {
+                HIDManagementInterface.unInitializeSoftClient(PSoftClients.BTBC);
+                btbc.Kill();
+            }
+        }
+
+        [Fact]
+        public void OnlyTheSkypeWrapperHoldingTheActionQueueGivesItUp()
+        {
+            var holder = new SoftClients.SkypeWrapper();
+            var other = new SoftClients.SkypeWrapper();
+            var queue = new CallStateMsgQueueAS();
+            holder.setMessageQueue(queue);
+
+            other.removeMessageQueue();
+            Assert.True(holder.isCallStateActionQAllocated());
+            Assert.False(other.isCallStateActionQAllocated());
+            holder.removeMessageQueue();
+            queue.stop();
         }
 
         [Fact]

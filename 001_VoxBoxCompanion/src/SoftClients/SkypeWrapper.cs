@@ -18,10 +18,9 @@ namespace VoxBoxCompanion.SoftClients
         CallInfo callInfo = new CallInfo();
         internal CallStateMsgQueueAS callStateQueue;
         /// <summary>
-        /// Static, so the flag is shared by all instances: only the first instance to call
-        /// setMessageQueue subscribes to the queue.
+        /// Whether this instance holds the call action queue and is subscribed to it.
         /// </summary>
-        private static bool isCallActionQAllocated = false;
+        private bool isCallActionQAllocated = false;
         /// <summary>
         /// Static map from call id to Call object, filled by status events and shared by all
         /// instances.
@@ -283,7 +282,7 @@ namespace VoxBoxCompanion.SoftClients
                 default:
                     break;
             }
-            // Copies the static queue flag, so every converted call shows whether some instance
+            // Copies the queue flag, so every converted call shows whether this instance
             // currently holds the call action queue.
             converted.isCallActionQueueAllocated = isCallActionQAllocated;
             return converted;
@@ -338,6 +337,7 @@ namespace VoxBoxCompanion.SoftClients
                     unMute();
                     break;
                 case PAction.RejectCall:
+                    rejectCall(obj.callId);
                     break;
                 default:
                     break;

@@ -268,9 +268,10 @@ namespace VoxBoxCompanion.Utilities
                         case PCallState.InCall:                     //Set off-hook LED or call in progress
                             _usbManager.ToggleHook(Constants.connectedDeviceSerial, true);
                             _usbManager.ToggleRing(Constants.connectedDeviceSerial, false);
+                            _usbManager.ToggleHold(Constants.connectedDeviceSerial, false);
                             break;
-                        // A held call turns hook and ring off and turns the hold light on. Idle
-                        // below is the only state that turns hold off again.
+                        // A held call turns hook and ring off and turns the hold light on. InCall
+                        // and Idle turn hold off again.
                         case PCallState.Held:
                             _usbManager.ToggleHook(Constants.connectedDeviceSerial, false);
                             _usbManager.ToggleRing(Constants.connectedDeviceSerial, false);
@@ -357,11 +358,15 @@ namespace VoxBoxCompanion.Utilities
             softclientHelper.setCallObject(call);     // Adds call to the list
             softclientHelper.collectQueueGarbage();
 
-            // A report with no call ID that matches the current call only carries a mute change.
-            // Only the mute light is updated and queue ownership is left as it is.
-            if (String.IsNullOrEmpty(call.callId) && softclientHelper.getCallsCount() > 0 && checkSameCalls(call, (CallInfo)softclientHelper.getCurrentCallObject()))
+            // A report with no call ID that matches the current call but not its state was stored
+            // as a mute change only. Only the mute light is updated, with the same guards as the
+            // other lights, and queue ownership is left as it is. A direct dial's report, stored
+            // as the current call, goes on to the general update below.
+            if (String.IsNullOrEmpty(call.callId) && softclientHelper.getCallsCount() > 0 && checkSameCalls(call, (CallInfo)softclientHelper.getCurrentCallObject())
+                && call.callState != ((CallInfo)softclientHelper.getCurrentCallObject()).callState)
             {
-                setCurrentSubState(call);
+                if (_usbManager != null && !Constants.firmwareUpdateInProgress && !String.IsNullOrEmpty(Constants.connectedDeviceSerial))
+                    setCurrentSubState(call);
                 return;
             }
 
@@ -715,6 +720,8 @@ namespace VoxBoxCompanion.Utilities
                     // The queue is detached first. Each of the client's calls is then fed back
                     // through setCallInfo as Idle/Disconnected so the lights are cleared.
                     EndSoftclientCalls(PSoftClients.Skype);
+                    // Ending the calls can point softClientObj at another client.
+                    softClientObj = softClientsList[PSoftClients.Skype];
                     //unregister
                     if (PSoftClients.Invalid_Entry == sc)
                         softClientObj.unregister(SoftclientCloseReason.Appclose);
@@ -734,6 +741,8 @@ namespace VoxBoxCompanion.Utilities
                     softClientObj = softClientsList[PSoftClients.Avaya];
                     softClientObj.removeMessageQueue();
                     EndSoftclientCalls(PSoftClients.Avaya);
+                    // Ending the calls can point softClientObj at another client.
+                    softClientObj = softClientsList[PSoftClients.Avaya];
                     //unregister
                     if (PSoftClients.Invalid_Entry == sc)
                         softClientObj.unregister(SoftclientCloseReason.Appclose);
@@ -752,6 +761,8 @@ namespace VoxBoxCompanion.Utilities
                     softClientObj = softClientsList[PSoftClients.Cisco];
                     softClientObj.removeMessageQueue();
                     EndSoftclientCalls(PSoftClients.Cisco);
+                    // Ending the calls can point softClientObj at another client.
+                    softClientObj = softClientsList[PSoftClients.Cisco];
                     //unregister
                     if (PSoftClients.Invalid_Entry == sc)
                         softClientObj.unregister(SoftclientCloseReason.Appclose);
@@ -770,6 +781,8 @@ namespace VoxBoxCompanion.Utilities
                     softClientObj = softClientsList[PSoftClients.BTBC];
                     softClientObj.removeMessageQueue();
                     EndSoftclientCalls(PSoftClients.BTBC);
+                    // Ending the calls can point softClientObj at another client.
+                    softClientObj = softClientsList[PSoftClients.BTBC];
                     //unregister
                     if (PSoftClients.Invalid_Entry == sc)
                         softClientObj.unregister(SoftclientCloseReason.Appclose);
