@@ -14,9 +14,8 @@ namespace VoxBoxCompanion.Utilities
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 serializer.WriteObject(memoryStream, obj);
-                // The bytes written are UTF-8 but are decoded with the system ANSI code page, so
-                // non-ASCII text can come back altered.
-                string retVal = Encoding.Default.GetString(memoryStream.ToArray());
+                // The serializer writes UTF-8.
+                string retVal = Encoding.UTF8.GetString(memoryStream.ToArray());
                 return retVal;
             }
         }

@@ -184,6 +184,8 @@ namespace VoxBoxCompanion.Utilities
                         {
                             copyrequired = true;
                         }
+                        if (c_subkey != null)
+                            c_subkey.Close();
                         c_key.Close();
                     }
                     else

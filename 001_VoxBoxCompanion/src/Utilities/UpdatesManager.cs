@@ -181,7 +181,6 @@ namespace VoxBoxCompanion.Utilities
                         responseStream.CopyTo(ms);
                         buffer = ms.ToArray();
                     }
-                    responseStream.Close();
                 }
             }
             catch (WebException webex)
@@ -191,6 +190,14 @@ namespace VoxBoxCompanion.Utilities
             catch (Exception e)
             {
                 LogHelper.Info("[{0}][UpdatesManager::requestServer]Exception in streaming image {1}", Constants.connectedDeviceSerial, e.StackTrace);
+            }
+            finally
+            {
+                // Closing the response stream also releases the response and its connection.
+                if (null != responseStream)
+                {
+                    responseStream.Close();
+                }
             }
 
             return buffer;
@@ -298,6 +305,14 @@ namespace VoxBoxCompanion.Utilities
 
         void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                if (this.downloadFailed != null)
+                {
+                    this.downloadFailed();
+                }
+                return;
+            }
             if (this.swDownloadComplete != null)
             {
                 this.swDownloadComplete();
@@ -370,6 +385,9 @@ namespace VoxBoxCompanion.Utilities
 
 
             X509Certificate2 cert = new X509Certificate2(filename);
+            // The signature must also be the one of the publisher that signed this program.
+            cabSignedByDratavia = cabSignedByDratavia &&
+                cert.Subject == X509Certificate.CreateFromSignedFile(System.Reflection.Assembly.GetEntryAssembly().Location).Subject;
             DateTime timestamp = UpdatesManager.getTimeStamp(filename);
 
             if (cabSignedByDratavia && ((timestamp.CompareTo(cert.NotBefore) > 0) && (timestamp.CompareTo(cert.NotAfter) < 0)))
