@@ -296,6 +296,7 @@ namespace UsbLibrary
         private void AbortFlashing(ErrorEventState reason)
         {
             LogMessage(capp.LEVEL.CRITICAL, "Flashing is aborted");
+            _IsUpgradeInProgress = false;
             stopFWUpgradeTimeoutCheck();
             FirmwareUpgraderEvent firmwareUpgraderEvent = new FirmwareUpgraderEvent(FirmwareEvent.Error, null, HidDeviceType.DFU);
             AbortReason = reason;
@@ -410,6 +411,7 @@ namespace UsbLibrary
             LogMessage(capp.LEVEL.CRITICAL, String.Format("Error. Timeout ({0}min) happened during update", HidConstants.UPDATE_TIMEOUT));
             FirmwareUpgraderEvent firmwareUpgraderEvent = new FirmwareUpgraderEvent(FirmwareEvent.Error,null, HidDeviceType.DFU);
             AbortReason = ErrorEventState.Timeout;
+            _IsUpgradeInProgress = false;
             if (OnFirmwareStateChageEvent != null)
             {
                 OnFirmwareStateChageEvent(this, firmwareUpgraderEvent);
@@ -488,7 +490,7 @@ namespace UsbLibrary
                 LogMessage(capp.LEVEL.WARN, "Firmware download is successful");
                 _StateMachine.Fire(Events.DownloadSuccess);
             }
-            else if (data[1] == 0xF4 && data[2] == 0x00)
+            else if (data[1] == 0xF4)
             {
                 if (data[2] != 0x00 || data[3] != 0x00)
                 {

@@ -10,7 +10,10 @@ namespace UsbLibrary
 
         public FirmwareEvent Type => _eventType;
 
-        public byte[] Data => _report.Bytes;
+        /// <summary>
+        /// Null for an event without a report.
+        /// </summary>
+        public byte[] Data => _report?.Bytes;
 
         public HidDeviceType TargetDevice => _targetDevice;
 

@@ -183,9 +183,15 @@ namespace UsbLibrary
             {
                 try
                 {
+                    // Dispose may clear Stream after the loop's check.
+                    HidStream stream = Stream;
+                    if (stream == null)
+                    {
+                        break;
+                    }
                     // With no synchronization context on this thread, code after the await may
                     // resume on a thread-pool thread rather than the named reader thread.
-                    InputReportBuffer = await Stream.ReadAsync();
+                    InputReportBuffer = await stream.ReadAsync();
                     string text = BitConverter.ToString(InputReportBuffer).Replace("-", " ");
                     HidDataReceivedEventArgs e = new HidDataReceivedEventArgs(device, InputReportBuffer);
                     // Handlers run inline, so a slow handler delays the next read.

@@ -15,7 +15,7 @@ namespace UsbLibrary
         private SafeFileHandle _safeFileHandle;
         private FileStream _outputFileStream;
         private SafeFileHandle _outputSafeFileHandle;
-        private readonly CancellationTokenSource _cancelTokenSource;
+        private CancellationTokenSource _cancelTokenSource;
         private readonly string _serialNumber;
         private readonly string _devicePath;
         private byte[] _inputReportdata;
@@ -78,7 +78,8 @@ namespace UsbLibrary
 
                 if (file != NativeApi.InvalidHandleValue)
                 {
-                    _safeFileHandle = new SafeFileHandle(file, false);
+                    // The stream owns the device handle, so closing it closes the handle.
+                    _safeFileHandle = new SafeFileHandle(file, true);
                     // Opened for asynchronous I/O, with a buffer size matching the input report
                     // length.
                     _fileStream = new FileStream(_safeFileHandle, FileAccess.ReadWrite, _inputReportByteLength, true);
@@ -106,6 +107,8 @@ namespace UsbLibrary
             }
 
             _cancelTokenSource.Dispose();
+            // A fresh source lets a stream opened again read.
+            _cancelTokenSource = new CancellationTokenSource();
             _safeFileHandle.Dispose();
             _outputSafeFileHandle.Dispose();
         }
@@ -123,9 +126,9 @@ namespace UsbLibrary
             if (_outputFileStream != null && data != null && length > 0 && length <= _outputReportByteLength)
             {
                 // Clearing first zero-pads short payloads: with a 64-byte report and 3 data bytes,
-                // 61 trailing zeros are sent.
+                // 61 trailing zeros are sent. Only the first length bytes of data are copied.
                 Array.Clear(_outputReportdata, 0, _outputReportByteLength);
-                data.CopyTo(_outputReportdata, 0);
+                Array.Copy(data, _outputReportdata, length);
                 try
                 {
                     // Logs at most 12 bytes: a length of 5 logs 5 bytes, and a length of 40 logs

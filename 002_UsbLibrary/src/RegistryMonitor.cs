@@ -13,6 +13,7 @@ namespace UsbLibrary
         private const string HKLM = @"HKEY_LOCAL_MACHINE\";
         private readonly string _key1;
         private readonly string _key2;
+        private readonly ManualResetEvent _stop = new ManualResetEvent(false);
 
         public event EventHandler RegChanged;
         public event EventHandler RegChanged2;
@@ -29,6 +30,14 @@ namespace UsbLibrary
             new Thread(() => Watch(_key2, () => RegChanged2)) { IsBackground = true, Name = "RegistryMonitor:" + _key2 }.Start();
         }
 
+        /// <summary>
+        /// Ends both watches; each thread closes its key.
+        /// </summary>
+        public void Stop()
+        {
+            _stop.Set();
+        }
+
         private void Watch(string key, Func<EventHandler> handler)
         {
             IntPtr hKey;
@@ -40,13 +49,18 @@ namespace UsbLibrary
                 return;
             }
 
-            // Blocks until the key, or any key below it, changes.
-            while (NativeApi.RegNotifyChangeKeyValue(hKey, true, NativeApi.REG_NOTIFY_CHANGE_NAME | NativeApi.REG_NOTIFY_CHANGE_LAST_SET,
-                       IntPtr.Zero, false) == 0)
+            using (var changed = new AutoResetEvent(false))
             {
-                handler()?.Invoke(this, EventArgs.Empty);
+                // Waits until the key, or any key below it, changes, or until Stop.
+                while (NativeApi.RegNotifyChangeKeyValue(hKey, true, NativeApi.REG_NOTIFY_CHANGE_NAME | NativeApi.REG_NOTIFY_CHANGE_LAST_SET,
+                           changed.SafeWaitHandle.DangerousGetHandle(), true) == 0
+                       && WaitHandle.WaitAny(new WaitHandle[] {changed, _stop}) == 0)
+                {
+                    handler()?.Invoke(this, EventArgs.Empty);
+                }
+                NativeApi.RegCloseKey(hKey);
             }
-            LogHelper.Error("[{0:X12}][RegistryMonitor::Watch]Stopped watching {1}", 0, key);
+            LogHelper.Info("[{0:X12}][RegistryMonitor::Watch]Stopped watching {1}", 0, key);
         }
     }
 }

@@ -251,10 +251,8 @@ namespace UsbLibrary
                     {
                         if (baseReg != null)
                         {
-                            // A missing value makes the argument null, so short.Parse throws. The
-                            // catch then skips the Wow6432Node lookup entirely, even when that key
-                            // holds a valid value.
-                            timeout = short.Parse(baseReg.GetValue("VOXBOX_UPGRADE_TIMEOUT") as string);
+                            // A missing value reads as zero, so the Wow6432Node key is tried next.
+                            timeout = Convert.ToInt16(baseReg.GetValue("VOXBOX_UPGRADE_TIMEOUT") as string);
 
                             // A stored zero counts as "not set", so the lookup falls through to
                             // the next key rather than returning zero.

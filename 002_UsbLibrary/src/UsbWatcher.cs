@@ -76,7 +76,8 @@ namespace UsbLibrary
             }
             else if (productID != null)
             {
-                queryString += @"\PID_" + productID;
+                // The product ID follows the vendor ID: "USB\VID_095D&PID_0050".
+                queryString = "&PID_" + productID;
             }
 
             string wmiQuery = @"SELECT * FROM Win32_PnPEntity where DeviceID Like 'USB%'";
@@ -220,6 +221,11 @@ namespace UsbLibrary
                 {
                     LogHelper.Info("[{0:X12}][UsbWatcher::Dispose]Disposing", 0);
 
+                    // The registry monitor stops and no longer reaches this watcher.
+                    monitor.RegChanged -= OnRegistryChangedEvent;
+                    monitor.RegChanged2 -= OnNewRegistryChangedEvent;
+                    monitor.Stop();
+
                     if (_usbMonitorTask != null)
                     {
                         // Task.Dispose throws on a task that has not finished, so a running
@@ -359,6 +365,7 @@ namespace UsbLibrary
 
                     }
                 }
+                deviceCollection.Dispose();
             }
             catch (Exception searchEx)
             {
@@ -418,7 +425,7 @@ namespace UsbLibrary
 
                 if (readHandle == null || readHandle.IsInvalid || readHandle.IsClosed == true)
                 {
-                    if (!(handle.Equals(-1)))
+                    if (handle != NativeApi.InvalidHandleValue)
                     {
                           NativeApi.CloseHandle(handle);
                     }
@@ -453,14 +460,15 @@ namespace UsbLibrary
         {
             LogHelper.Info("[{0:X12}][UsbWatcher::OnNewRegistryChangedEvent]", 0);
             // DFUMonitor selects which enum key is counted, and each key keeps its own counter.
+            // The keys are the watched product's, as in GetDevicePath.
             if (!DFUMonitor)
             {
-                checkDeviceEnumRegistry(@"SYSTEM\CurrentControlSet\Enum\HID\VID_095D&PID_0050&MI_03&Col03",
+                checkDeviceEnumRegistry(@"SYSTEM\CurrentControlSet\Enum\HID\" + (_productType == ProductType.Antman ? "VID_047F&PID_1200" : "VID_095D&PID_0050") + "&MI_03&Col03",
                     ref HIDkeysPresent);
             }
             else
             {
-                checkDeviceEnumRegistry(@"SYSTEM\CurrentControlSet\Enum\HID\VID_095D&PID_0075",
+                checkDeviceEnumRegistry(@"SYSTEM\CurrentControlSet\Enum\HID\" + (_productType == ProductType.Antman ? "VID_047F&PID_FF75" : "VID_095D&PID_0075"),
                     ref DFUkeysPresent);
 
             }
