@@ -66,6 +66,21 @@ namespace VoxBoxCompanion.Tests
             return reader;
         }
 
+        /// <summary>
+        /// An unknown client and a Call with too few fields reach no handler; the next call does.
+        /// </summary>
+        private void MalformedOnesAreIgnored(Stream reader)
+        {
+            Send(reader, "Call+Nokia+Connected+InCall+UnMuted+43");
+            Send(reader, "Call+Cisco+Connected");
+            Send(reader, "Call+Cisco+++Idle+44");
+            CallInfo call = Take(_calls);
+            Assert.Equal("44", call.callId);
+            Assert.Equal(PCallState.Idle, call.callState);
+            Assert.Equal(PCallStatus.Disconnected, call.callStatus);
+            Assert.Empty(_calls);
+        }
+
         [Fact]
         public void CiscoPlugInMessagesReachTheHandlersAndMalformedOnesAreIgnored()
         {
@@ -78,14 +93,7 @@ namespace VoxBoxCompanion.Tests
                 using (Stream heartbeat = Connect("drataviavoxboxciscoheartbeatpipe"))
                 using (Stream reader = CallAndMute("drataviavoxboxcisco", heartbeat))
                 {
-                    Send(reader, "Call+Nokia+Connected+InCall+UnMuted+43");
-                    Send(reader, "Call+Cisco+Connected");
-                    Send(reader, "Call+Cisco+++Idle+44");
-                    CallInfo call = Take(_calls);
-                    Assert.Equal("44", call.callId);
-                    Assert.Equal(PCallState.Idle, call.callState);
-                    Assert.Equal(PCallStatus.Disconnected, call.callStatus);
-                    Assert.Empty(_calls);
+                    MalformedOnesAreIgnored(reader);
                 }
             }
             finally
@@ -106,10 +114,7 @@ namespace VoxBoxCompanion.Tests
                 using (Stream heartbeat = Connect("drataviavoxboxbtbcheartbeatpipe"))
                 using (Stream reader = CallAndMute("drataviavoxboxbtbc", heartbeat))
                 {
-                    Send(reader, "Call+Nokia+Connected+InCall+UnMuted+43");
-                    Send(reader, "Call+Cisco+Connected");
-                    Send(reader, "Call+Cisco+++Idle+44");
-                    Assert.Equal("44", Take(_calls).callId);
+                    MalformedOnesAreIgnored(reader);
                 }
             }
             finally
