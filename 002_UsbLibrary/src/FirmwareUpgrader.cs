@@ -473,7 +473,7 @@ namespace UsbLibrary
                     _StateMachine.Fire(Events.Error, ErrorEventState.TriggerFailure);
                 }
             }
-            else if (data[1] == 0xF1)
+            else if (data[1] == HidConstants.DEVICE_READY)
             {
                 // 0xF1 may arrive more than once. The flag lets only the first one fire
                 // DeviceReady, and nothing here resets it, so one instance drives a single
@@ -485,12 +485,12 @@ namespace UsbLibrary
                     _StateMachine.Fire(Events.DeviceReady);
                 }
             }
-            else if (data[1] == 0xF3 && data[2] == 0x00)
+            else if (data[1] == HidConstants.DEVICE_DOWNLOAD_COMPLETE_ACK && data[2] == 0x00)
             {
                 LogMessage(capp.LEVEL.WARN, "Firmware download is successful");
                 _StateMachine.Fire(Events.DownloadSuccess);
             }
-            else if (data[1] == 0xF4)
+            else if (data[1] == HidConstants.DEVICE_PSOC_UPGRADE_COMPLETE_ACK)
             {
                 if (data[2] != 0x00 || data[3] != 0x00)
                 {
@@ -640,7 +640,7 @@ namespace UsbLibrary
 
                 switch (buff[index])
                 {
-                    case 0x01: //SOH - Start of Header
+                    case HidConstants.SOH: //SOH - Start of Header
                         if (escape == true)
                         {
                             RxData[Data_Idx++] = buff[index];
@@ -652,7 +652,7 @@ namespace UsbLibrary
                         }
                         break;
 
-                    case 0x04: //EOT - End of Frame
+                    case HidConstants.EOT: //EOT - End of Frame
                         if (escape == true)
                         {
                             RxData[Data_Idx++] = buff[index];
@@ -665,7 +665,7 @@ namespace UsbLibrary
 
                         break;
 
-                    case 0x10: //DLE- StuffByte
+                    case HidConstants.DLE: //DLE- StuffByte
                         if (escape == true)
                         {
                             RxData[Data_Idx++] = buff[index];

@@ -78,8 +78,8 @@ namespace UsbLibrary
                 do
                 {
                     assumed = handler;
-                    OnHidStreamEvent value3 = (OnHidStreamEvent)Delegate.Combine(assumed, value);
-                    handler = Interlocked.CompareExchange(ref _onInputReport, value3, assumed);
+                    OnHidStreamEvent combined = (OnHidStreamEvent)Delegate.Combine(assumed, value);
+                    handler = Interlocked.CompareExchange(ref _onInputReport, combined, assumed);
                 }
                 while (handler != assumed);
             }
@@ -92,8 +92,8 @@ namespace UsbLibrary
                 do
                 {
                     assumed = handler;
-                    OnHidStreamEvent value3 = (OnHidStreamEvent)Delegate.Remove(assumed, value);
-                    handler = Interlocked.CompareExchange(ref _onInputReport, value3, assumed);
+                    OnHidStreamEvent remaining = (OnHidStreamEvent)Delegate.Remove(assumed, value);
+                    handler = Interlocked.CompareExchange(ref _onInputReport, remaining, assumed);
                 }
                 while (handler != assumed);
             }
@@ -192,7 +192,6 @@ namespace UsbLibrary
                     // With no synchronization context on this thread, code after the await may
                     // resume on a thread-pool thread rather than the named reader thread.
                     InputReportBuffer = await stream.ReadAsync();
-                    string text = BitConverter.ToString(InputReportBuffer).Replace("-", " ");
                     HidDataReceivedEventArgs e = new HidDataReceivedEventArgs(device, InputReportBuffer);
                     // Handlers run inline, so a slow handler delays the next read.
                     if (_onInputReport != null)

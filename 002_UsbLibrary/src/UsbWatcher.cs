@@ -413,12 +413,10 @@ namespace UsbLibrary
             // A desired access of zero opens the device only to see that it exists and is ready.
             // ReadWrite sharing lets the open succeed while another handle to the device is held
             // elsewhere.
-            var hidFileAccess = 0 & 0;
-            var hidFileShare = FileShare.ReadWrite;
             try
             {
-                handle = NativeApi.CreateFile(DevicePath, (FileAccess)hidFileAccess,
-                    hidFileShare, IntPtr.Zero, FileMode.Open, 0u, IntPtr.Zero);
+                handle = NativeApi.CreateFile(DevicePath, 0,
+                    FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, 0u, IntPtr.Zero);
                 // ownsHandle is false, so disposing the SafeFileHandle never closes the native
                 // handle; CloseHandle below does that.
                 SafeFileHandle readHandle = new SafeFileHandle(handle, false);
@@ -698,18 +696,18 @@ namespace UsbLibrary
 
                     // For DFU, the whole instance ID is the match key, e.g. "8&37eef695&0&3" from
                     // "USB\VID_095D&PID_1150\8&37eef695&0&3".
-                    var idair = comparableID.Split('\\');
-                    if (idair.Count() >= 3)
-                        masterKey = idair[2];
+                    var idParts = comparableID.Split('\\');
+                    if (idParts.Count() >= 3)
+                        masterKey = idParts[2];
 
                 }
                 else
                 {
-                    var idair = comparableID.Split('\\');
+                    var idParts = comparableID.Split('\\');
                     // For other types, the second '&' field of the instance ID is the match key.
                     // "USB\VID_095D&PID_0050&MI_03\4&7aafe76&0&0000" gives "7aafe76". An ID with
                     // fewer than three backslash segments throws here and ends in the catch.
-                    string subItem = idair[2];
+                    string subItem = idParts[2];
                     var splitArray = subItem.Split('&');
                     if (splitArray.Count() >= 2)
                         masterKey = splitArray[1];
