@@ -38,7 +38,7 @@ namespace VoxBoxCompanion
         public static double upgradePercentage = 0;
         public static string batteryLevel = Properties.Resources.BATTERY_LEVEL;
         public static string deviceNameSerial = Properties.Resources.NO_DEVICE_CONNECTED;
-        private Dictionary<string, PSoftClients> SoftClientssDictionary = new Dictionary<string, PSoftClients>();
+        private Dictionary<string, PSoftClients> SoftClientsDictionary = new Dictionary<string, PSoftClients>();
         private static UsbManager _usbManager = null;
         private static Window _currentWindow = null;
         private NotifyIcon m_notifyIcon;
@@ -399,7 +399,7 @@ namespace VoxBoxCompanion
             }
             catch (Exception e)
             {
-                LogHelper.Error("[{0:X12}][MainWindow::openWindow] Exception : {1}", 0, e.Message.ToString());
+                LogHelper.Error("[{0:X12}][MainWindow::openWindow] Exception : {1}", 0, e.Message);
             }
         }
 
@@ -757,7 +757,7 @@ namespace VoxBoxCompanion
                 case HidEventType.OnFirmwareUpgradeResponse:
                     // Firmware upgrade responses refresh device info only in the MonitorReset
                     // state; all other upgrade states are ignored here.
-                    if ((FirmwareUpgradeState)deviceInfo.UpgradeState == FirmwareUpgradeState.MonitorReset)
+                    if (deviceInfo.UpgradeState == FirmwareUpgradeState.MonitorReset)
                     {
                         _usbManager_OnDeviceInfoEvent(deviceInfo);
                     }

@@ -90,7 +90,7 @@ namespace VoxBoxCompanion.Headers
         {
             get
             {
-                return " " + Properties.Resources.CURRENTLY_SOFTWARE_VERSION.Replace("1.4", bridgeSWVersion); ;
+                return " " + Properties.Resources.CURRENTLY_SOFTWARE_VERSION.Replace("1.4", bridgeSWVersion);
             }
         }
         public static string TextFwUpToDate
@@ -108,9 +108,7 @@ namespace VoxBoxCompanion.Headers
         {
             get
             {
-                string strTemp = "";
-                strTemp = " " + Properties.Resources.CURRENTLY_FIRMWARE_VERSION.Replace("1.4", connectedDeviceFW);
-                return strTemp;
+                return " " + Properties.Resources.CURRENTLY_FIRMWARE_VERSION.Replace("1.4", connectedDeviceFW);
             }
         }
         /// <summary>
@@ -121,8 +119,7 @@ namespace VoxBoxCompanion.Headers
         {
             get
             {
-                string strTemp = "";
-                strTemp = Properties.Resources.TELSTAR_SOFTWARE_AVAILABLE_DOWNLOAD;
+                string strTemp = Properties.Resources.TELSTAR_SOFTWARE_AVAILABLE_DOWNLOAD;
                 if (strTemp.Contains("1.6"))
                 {
                     strTemp = strTemp.Replace("1.6", availableSwVersion);
@@ -134,8 +131,7 @@ namespace VoxBoxCompanion.Headers
         {
             get
             {
-                string strTemp = "";
-                strTemp = Properties.Resources.TELSTAR_FIRMWARE_AVAILABLE_DOWNLOAD;
+                string strTemp = Properties.Resources.TELSTAR_FIRMWARE_AVAILABLE_DOWNLOAD;
                 if (strTemp.Contains("1.6"))
                 {
                     strTemp = strTemp.Replace("1.6", availableFwVersion);
@@ -144,29 +140,24 @@ namespace VoxBoxCompanion.Headers
             }
         }
         /// <summary>
-        /// Joins three resource sentences with single spaces; the "Update Failed" starting value is
-        /// always overwritten.
+        /// Joins three resource sentences with single spaces.
         /// </summary>
         public static string fwUpdateFailed
         {
             get
             {
-                string fwUpdateFailed = "Update Failed";
-                fwUpdateFailed = Properties.Resources.FIRMWARE_UPDATE_FAILED_DOWNLOAD + " " + Properties.Resources.REBOOT_VOXBOX + " " + Properties.Resources.PROBLEM_PERSISTS;
-                return fwUpdateFailed;
+                return Properties.Resources.FIRMWARE_UPDATE_FAILED_DOWNLOAD + " " + Properties.Resources.REBOOT_VOXBOX + " " + Properties.Resources.PROBLEM_PERSISTS;
             }
         }
         public static string swUpdateFailed
         {
             get
             {
-                string swUpdateFailed = "Update Failed";
-                swUpdateFailed = Properties.Resources.BRIDGE_SOFTWARE_UPDATE_FAILED;
-                return swUpdateFailed;
+                return Properties.Resources.BRIDGE_SOFTWARE_UPDATE_FAILED;
             }
         }
         /// <summary>
-        /// Here the starting text is kept and the resource sentences are added after it with no
+        /// The starting text is kept and the resource sentences are added after it with no
         /// separator.
         /// </summary>
         public static string AppStartupFailed

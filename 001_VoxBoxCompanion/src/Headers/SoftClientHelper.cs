@@ -87,7 +87,7 @@ namespace VoxBoxCompanion.Headers
             }
             catch (Exception ex)
             {
-                LogHelper.Error("[{0:X12}][SoftClientHelper::setCallObject]Exception : {1}", 0, ex.Message.ToString());
+                LogHelper.Error("[{0:X12}][SoftClientHelper::setCallObject]Exception : {1}", 0, ex.Message);
             }
         }
         public object getCurrentCallObject()

@@ -235,7 +235,7 @@ namespace VoxBoxCompanion.SoftClients
             // is 1 when the client is muted and 0 when it is not.
             if (callInfo.callState != PCallState.Incoming)
             {
-                callInfo.callSubState = Convert.ToInt32(this.skypeApp.Mute) != 0 ? (PCallStateSubState)1 : (PCallStateSubState)0;
+                callInfo.callSubState = Convert.ToInt32(this.skypeApp.Mute) != 0 ? PCallStateSubState.Muted : PCallStateSubState.UnMuted;
             }
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action<CallInfo>(HIDManagementInterface.setCallInfo), callInfo);
         }

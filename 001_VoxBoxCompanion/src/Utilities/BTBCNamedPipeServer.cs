@@ -738,8 +738,8 @@ namespace VoxBoxCompanion.Utilities
                 case "Call":
                     BTBCServerState = NamedPipeServerState.Connected;
                     // Trailing '\0' characters are trimmed because the sender can pad the field. A
-                    // name that does not match the enum makes Enum.Parse throw, and the reader's
-                    // catch ends the link.
+                    // name that does not match the enum makes Enum.Parse throw, and the reader
+                    // logs and skips the message.
                     callInfo.softclient = (PSoftClients)Enum.Parse(typeof(PSoftClients), splitVariable[1].TrimEnd('\0'));
                     // When both status and state are empty, this is read as no call: Disconnected
                     // and Idle.

@@ -111,7 +111,7 @@ namespace VoxBoxCompanion.Utilities
                                 {
                                     WaitPipesignalReader.Reset();
 
-                                    IAsyncResult t = rp.BeginWaitForConnection(_ =>
+                                    IAsyncResult ar = rp.BeginWaitForConnection(_ =>
                                     {
                                         try
                                         {
@@ -132,10 +132,10 @@ namespace VoxBoxCompanion.Utilities
                                     // The callback may run when the pipe is disposed, so
                                     // EndWaitForConnection is called only if the async wait
                                     // actually finished.
-                                    if (t.IsCompleted)
+                                    if (ar.IsCompleted)
                                     {
                                         LogHelper.Info("[{0:X12}][CiscoNamedPipeServer::ServerThread]ENDWaitForConnection", 0);
-                                        pipeServerR.EndWaitForConnection(t);
+                                        pipeServerR.EndWaitForConnection(ar);
                                     }
                                 }
                                 catch (NullReferenceException e)
@@ -205,11 +205,11 @@ namespace VoxBoxCompanion.Utilities
                 // writes until resetVariables runs.
                 if (sendStopClient && !writeCT.IsCancellationRequested)
                 {
-                    bool flag = false;
+                    bool keepPolling = false;
 
                     do
                     {
-                        flag = false;
+                        keepPolling = false;
                         try
                         {
                             using (NamedPipeServerStream wp = pipeServerW = new NamedPipeServerStream(NamedPipeWriter, PipeDirection.Out, numThreads, PipeTransmissionMode.Message, PipeOptions.Asynchronous))
@@ -221,7 +221,7 @@ namespace VoxBoxCompanion.Utilities
                                     {
                                         WaitPipesignalWriter.Reset();
 
-                                        IAsyncResult t = pipeServerW.BeginWaitForConnection(_ => { WaitPipesignalWriter.Set(); }, null);
+                                        IAsyncResult ar = pipeServerW.BeginWaitForConnection(_ => { WaitPipesignalWriter.Set(); }, null);
 
                                         LogHelper.Info("[{0:X12}][CiscoNamedPipeServer::writeThread]BeginWaitForConnection", 0);
                                         // Nothing but the connect callback or a shutdown sets
@@ -229,10 +229,10 @@ namespace VoxBoxCompanion.Utilities
                                         // waits here.
                                         WaitPipesignalWriter.WaitOne();
 
-                                        if (t.IsCompleted)
+                                        if (ar.IsCompleted)
                                         {
                                             LogHelper.Info("[{0:X12}][CiscoNamedPipeServer::writeThread]EndWaitForConnection", 0);
-                                            pipeServerW.EndWaitForConnection(t);
+                                            pipeServerW.EndWaitForConnection(ar);
                                         }
                                     }
                                     // This second, blocking wait also runs when the state is
@@ -261,15 +261,15 @@ namespace VoxBoxCompanion.Utilities
                         }
                         catch (IOException e)
                         {
-                            // Only this pass is retried; flag is cleared at the top of the next.
-                            flag = true;
+                            // Only this pass is retried; keepPolling is cleared at the top of the next.
+                            keepPolling = true;
                             // Null when the first instance could not be created.
                             if (pipeServerW != null)
                                 pipeServerW.Close();
                             LogHelper.Exception(e);
                             LogHelper.Debug("[{0:X12}][CiscoNamedPipeServer::writeThread]IOEXCEPTION", 0);
                         }
-                    } while (flag && !writeCT.WaitHandle.WaitOne(500));
+                    } while (keepPolling && !writeCT.WaitHandle.WaitOne(500));
                 }
             }
             catch (ObjectDisposedException e)
@@ -310,7 +310,7 @@ namespace VoxBoxCompanion.Utilities
                             {
                                 WaitPipesignalHB.Reset();
 
-                                IAsyncResult t = hbp.BeginWaitForConnection(_ =>
+                                IAsyncResult ar = hbp.BeginWaitForConnection(_ =>
                                 {
                                     try
                                     {
@@ -324,10 +324,10 @@ namespace VoxBoxCompanion.Utilities
 
                                 LogHelper.Info("[{0:X12}][CiscoNamedPipeServer::HeartbeatReceiver]BeginWaitForConnection", 0);
                                 WaitPipesignalHB.WaitOne();
-                                if (t.IsCompleted)
+                                if (ar.IsCompleted)
                                 {
                                     LogHelper.Info("[{0:X12}][CiscoNamedPipeServer::HeartbeatReceiver]EndWaitForConnection", 0);
-                                    pipeServerHB.EndWaitForConnection(t);
+                                    pipeServerHB.EndWaitForConnection(ar);
                                 }
                             }
                             catch (NullReferenceException e)

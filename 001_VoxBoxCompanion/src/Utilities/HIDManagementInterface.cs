@@ -233,12 +233,7 @@ namespace VoxBoxCompanion.Utilities
             // Process names are matched without ".exe". Finding any one process means the client
             // is running.
             Process[] getsoftclients = Process.GetProcessesByName(softclient);
-            for (int i = 0; i < getsoftclients.Length; i++)
-            {
-                var x = getsoftclients[i];
-                return true;
-            }
-            return false;
+            return getsoftclients.Length > 0;
         }
 
         /// <summary>
@@ -561,7 +556,7 @@ namespace VoxBoxCompanion.Utilities
             // AutoReset is off, so the handler re-arms the timer itself. Attempts run 30 s apart
             // and stop after the first successful register or the fourth try, which covers about 2
             // minutes (4 × 30 s).
-            aTimer.Elapsed += new System.Timers.ElapsedEventHandler((param0, param1) => { reRegisterCounter++; if (tryRegister(softclient) || reRegisterCounter == MAX_RE_REGISTER_COUNT) { aTimer.Enabled = false; aTimer.Stop(); aTimer.Dispose(); } else { aTimer.Enabled = true; }; });
+            aTimer.Elapsed += new System.Timers.ElapsedEventHandler((source, e) => { reRegisterCounter++; if (tryRegister(softclient) || reRegisterCounter == MAX_RE_REGISTER_COUNT) { aTimer.Enabled = false; aTimer.Stop(); aTimer.Dispose(); } else { aTimer.Enabled = true; }; });
             aTimer.AutoReset = false;
             aTimer.Enabled = true;
         }
@@ -600,7 +595,7 @@ namespace VoxBoxCompanion.Utilities
             SoftClientDisconnectionTimer = new System.Timers.Timer(120000);
             if (SoftClientDisconnectionTimer != null)
             {
-                SoftClientDisconnectionTimer.Elapsed += new System.Timers.ElapsedEventHandler((param0, param1) => { checkForSCDisconnection();});
+                SoftClientDisconnectionTimer.Elapsed += new System.Timers.ElapsedEventHandler((source, e) => { checkForSCDisconnection();});
                 capp.LogHelper.Info("[{0}][HIDManagementInterface::startDisconnectionCheck]Started", Constants.connectedDeviceSerial);
                 SoftClientDisconnectionTimer.Enabled = true;
                 

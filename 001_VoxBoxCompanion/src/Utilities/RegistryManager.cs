@@ -43,7 +43,7 @@ namespace VoxBoxCompanion.Utilities
                 }
             }
             catch (NullReferenceException ex) {
-                LogHelper.Error("[{0}][RegistryManager::GetWMIState]Exception {1}", 0, ex.Message.ToString());
+                LogHelper.Error("[{0}][RegistryManager::GetWMIState]Exception {1}", 0, ex.Message);
             }
             catch (Exception ex)
             {
@@ -97,11 +97,11 @@ namespace VoxBoxCompanion.Utilities
             }
             catch (NullReferenceException ex)
             {
-                LogHelper.Error("[{0}][RegistryManager::checkInstalled]Exception : {1}", 0, ex.Message.ToString());                
+                LogHelper.Error("[{0}][RegistryManager::checkInstalled]Exception : {1}", 0, ex.Message);                
             }
             catch (Exception e)
             {
-                LogHelper.Error("[{0}][RegistryManager::checkInstalled]Exception : {1}", 0, e.Message.ToString());
+                LogHelper.Error("[{0}][RegistryManager::checkInstalled]Exception : {1}", 0, e.Message);
             }
             // Any failure while scanning is logged and reported as not installed.
             return false;

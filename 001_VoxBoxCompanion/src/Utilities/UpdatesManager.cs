@@ -79,7 +79,7 @@ namespace VoxBoxCompanion.Utilities
                     if (fwMetaData.Revisions.ContainsKey(hwRev))
                     {
                         version = fwMetaData.Revisions[hwRev].Version;
-                        Constants.urlFirmware = fwMetaData.Revisions[hwRev].URL.https + "TelStar.cab";
+                        Constants.urlFirmware = fwMetaData.Revisions[hwRev].URL.https + Constants.DEVICE_IMAGE_NAME;
                         LogHelper.Info("[{0}][UpdatesManager::getAvailableFirmwareVersion]Got data from server--->{1}, {2}", Constants.connectedDeviceSerial, version, Constants.urlFirmware);
                     }
                 }

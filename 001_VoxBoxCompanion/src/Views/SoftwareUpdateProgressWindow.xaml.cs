@@ -115,7 +115,7 @@ namespace VoxBoxCompanion.Views
                 catch (NullReferenceException nullEx)
                 {
                     capp.LogHelper.Info("[{0}][SoftwareUpgradeProgressWindow::DownloadAborted]" +
-              "Exception : {1}.", Constants.connectedDeviceSerial, nullEx.Message.ToString());
+              "Exception : {1}.", Constants.connectedDeviceSerial, nullEx.Message);
                 }
                 errorWindow _errorWin = errorWindow.GetInstance(errorType);
                 _errorWin.Show();

@@ -263,7 +263,7 @@ namespace VoxBoxCompanion.Views
             }
             else
             {
-                LogHelper.Error("[{0}][UpdateWindow::fwUpgrade_Click]Error : UpdateWindow instance Null", new object[] { Constants.connectedDeviceSerial });
+                LogHelper.Error("[{0}][UpdateWindow::fwUpgrade_Click]Error : UpdateWindow instance Null", Constants.connectedDeviceSerial);
             }
 
             // The one-second wait falls between the battery query in fwUpgrade_Click and the read
@@ -272,7 +272,7 @@ namespace VoxBoxCompanion.Views
 
             // The threshold is inclusive: a reading of 20 proceeds, 19 shows the low-battery
             // error.
-            if (Constants.connectedDeviceBattery >= 20)
+            if (Constants.connectedDeviceBattery >= Constants.MIN_BATTERY_UPGRADE)
             {
                 if (HIDManagementInterface.isDeviceIdle())
                 {
@@ -308,7 +308,7 @@ namespace VoxBoxCompanion.Views
             }
             else
             {
-                LogHelper.Error("[{0}][UpdateWindow::fwUpgrade_Click]Error UpdateWindow instance null", new object[] { Constants.connectedDeviceSerial });
+                LogHelper.Error("[{0}][UpdateWindow::fwUpgrade_Click]Error UpdateWindow instance null", Constants.connectedDeviceSerial);
             }
         }
 
@@ -327,7 +327,7 @@ namespace VoxBoxCompanion.Views
                 }
                 else
                 {
-                    LogHelper.Error("[{0}][UpdateWindow::swUpgrade_Click]Error UpdateWindow instance null", new object[] { Constants.connectedDeviceSerial });
+                    LogHelper.Error("[{0}][UpdateWindow::swUpgrade_Click]Error UpdateWindow instance null", Constants.connectedDeviceSerial);
                 }
                 swUpdateButtonEnabled = false;
                 Swprogress.swUpgrade_initiate();
@@ -340,7 +340,7 @@ namespace VoxBoxCompanion.Views
                 }
                 else
                 {
-                    LogHelper.Error("[{0}][UpdateWindow::swUpgrade_Click]Error UpdateWindow instance null", new object[] { Constants.connectedDeviceSerial });
+                    LogHelper.Error("[{0}][UpdateWindow::swUpgrade_Click]Error UpdateWindow instance null", Constants.connectedDeviceSerial);
                 }
                 errorWindow device_busy = errorWindow.GetInstance(ErrorType.SWUpdate_DeviceBusy);
                 device_busy.Show();
